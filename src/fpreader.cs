@@ -5,6 +5,8 @@ using System.Drawing;
 
 namespace csdemo
 {
+    enum FPTYPE { MODE_ENROLL, MODE_CAPTURE }   // 工作模式
+
     class fpreader
     {
         /// <summary>
@@ -91,6 +93,7 @@ namespace csdemo
                     Invoke(1, 0);// =(1,0)(CLose device)
                 }
                 fpengine.CloseDevice();
+                isOpen = false;
             }
         }
 
@@ -121,10 +124,10 @@ namespace csdemo
                 //创建线程(运行函数，启动线程)
                 Thread workthread = new Thread(new ParameterizedThreadStart(FingerprintProcess));
                 workthread.IsBackground = true;
-                workthread.Start((int)FPTYPE.MODE_CAPTURE);
-
-                // isWork becomes true here, and the worker clears it when it finishes.
+                // isWork becomes true before the worker starts, and the worker clears it when it
+                // finishes.
                 isWork = true;
+                workthread.Start((int)FPTYPE.MODE_CAPTURE);
             }
         }
 
@@ -147,9 +150,8 @@ namespace csdemo
             {
                 Thread workthread = new Thread(new ParameterizedThreadStart(FingerprintProcess));
                 workthread.IsBackground = true;
-                workthread.Start((int)FPTYPE.MODE_ENROLL);
-
                 isWork = true;
+                workthread.Start((int)FPTYPE.MODE_ENROLL);
             }
         }
 
