@@ -42,7 +42,7 @@ namespace csdemo
 
         /// <summary>
         /// Both the open and the USB link must return 1. Only then is isOpen set and (1,1)
-        /// reported. A failure sends no callback.
+        /// reported. A failure sends no callback, and a failed link closes the opened device.
         /// </summary>
         public bool OpenDevice()        // 打开指纹模块
         {
@@ -56,6 +56,10 @@ namespace csdemo
                     retval = true;
                     // =(1,1)(Open device success , LINK USB success)
                     Invoke(1, 1);
+                }
+                else
+                {
+                    fpengine.CloseDevice();     // 连接失败，关闭已打开的设备
                 }
             }
 

@@ -96,6 +96,8 @@ namespace csdemo
             reader.CloseDevice();
             Expect(1, 0);
             Assert.False(reader.IsOpen());
+            reader.CloseDevice();
+            Assert.Empty(got);
         }
 
         [Fact]
